@@ -22,8 +22,8 @@ namespace Logger
 				EventLog.WriteEntry(sourceName, message, entryType);
 			} catch (Exception ex)
 			{
-				Trace.WriteLine("Error writing message: {0}", message);
-				Trace.WriteLine ("Logger: ", ex.Message);
+				Trace.WriteLine(string.Format("Error writing message: {0}", message));
+				Trace.WriteLine ("Logger: " + ex.Message);
 			}
 		}
 
