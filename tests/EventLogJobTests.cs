@@ -45,8 +45,7 @@ public class EventLogJobTests
     [Fact]
     public void DumpOfUnknownProcessIsLoggedAndWritesNothing()
     {
-        NewLogFolder();
-        string output = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        string output = Path.Combine(NewLogFolder(), "dumps");
         Directory.CreateDirectory(output);
 
         Program.Main(new string[] { "-dump=NoSuchApp.exe", "-output=" + output, "-createbigfile" });
