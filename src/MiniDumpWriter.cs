@@ -90,10 +90,20 @@ public class MiniDumpWriter
 		}
 		else
 		{
-			// Both names are built before any dump. A failure here, such as an unset %tmp%,
-			// escapes this method even when no full dump is wanted.
-			string dumpFileName = GetDumpFileName(processToDump, false);
-			string dumpBigFileName = GetDumpFileName(processToDump, true);
+			// Both names are built before any dump. A failure here, such as an unset %tmp%, is
+			// logged and skips both dumps even when no full dump is wanted.
+			string dumpFileName;
+			string dumpBigFileName;
+			try
+			{
+				dumpFileName = GetDumpFileName(processToDump, false);
+				dumpBigFileName = GetDumpFileName(processToDump, true);
+			}
+			catch (Exception ex)
+			{
+				logger.Error(string.Format("Error creating dumpfile name for {1}:\n{0}", ex.Message, processExeName));
+				return;
+			}
 
 			// Names carry a timestamp to the second, so this only trips on a repeat within the
 			// same second. It then skips the full dump too.

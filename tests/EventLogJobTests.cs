@@ -43,7 +43,7 @@ public class EventLogJobTests
     }
 
     [Fact]
-    public void DumpOfUnknownProcessIsLoggedAndWritesNothing()
+    public void DumpFailuresAreLoggedAndWriteNothing()
     {
         string output = Path.Combine(NewLogFolder(), "dumps");
         Directory.CreateDirectory(output);
@@ -53,6 +53,15 @@ public class EventLogJobTests
         EventLogEntry entry = Entries().Single();
         Assert.Equal("Process with name NoSuchApp.exe not found", entry.Message);
         Assert.Equal("MiniDumpWriter", entry.Source);
+        Assert.Equal(EventLogEntryType.Error, entry.EntryType);
+        Assert.Empty(Directory.GetFileSystemEntries(output));
+
+        // bash runs .ci/run, and Mono reports no file version for any process, so naming its dump fails.
+        string running = "bash.exe";
+        Program.Main(new string[] { "-dump=" + running, "-output=" + output });
+
+        entry = Entries().Last();
+        Assert.StartsWith("Error creating dumpfile name for " + running, entry.Message);
         Assert.Equal(EventLogEntryType.Error, entry.EntryType);
         Assert.Empty(Directory.GetFileSystemEntries(output));
     }
