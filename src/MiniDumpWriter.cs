@@ -1,5 +1,6 @@
 using Logger;
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -58,7 +59,7 @@ public class MiniDumpWriter
 		get { return b; }
 	}
 	
-	[DllImport("dbghelp.dll")]
+	[DllImport("dbghelp.dll", SetLastError = true)]
 	private static extern bool MiniDumpWriteDump(
 		IntPtr hProcess,
 		Int32 ProcessId,
@@ -117,13 +118,16 @@ public class MiniDumpWriter
 			{
 				using (FileStream fs = File.Create(dumpFileName))
 				{
-					MiniDumpWriteDump(processToDump.Handle, processToDump.Id, fs.SafeFileHandle.DangerousGetHandle(), MINIDUMP_TYPE.MiniDumpWithProcessThreadData | MINIDUMP_TYPE.MiniDumpWithIndirectlyReferencedMemory, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+					if (!MiniDumpWriteDump(processToDump.Handle, processToDump.Id, fs.SafeFileHandle.DangerousGetHandle(), MINIDUMP_TYPE.MiniDumpWithProcessThreadData | MINIDUMP_TYPE.MiniDumpWithIndirectlyReferencedMemory, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero))
+						throw new Win32Exception(Marshal.GetLastWin32Error());
 					logger.Warning(string.Format("Dumpfile written to {0}", dumpFileName));
 				}
 			}
 			catch (Exception ex)
 			{
 				logger.Error(string.Format("Error creating dumpfile {1}:\n{0}", ex.Message, dumpFileName));
+				if (File.Exists(dumpFileName))
+					File.Delete(dumpFileName);
 			}
 
 			// Reached even when the small dump above failed.
@@ -134,13 +138,16 @@ public class MiniDumpWriter
 			{
 				using (FileStream fs = File.Create(dumpBigFileName))
 				{
-					MiniDumpWriteDump(processToDump.Handle, processToDump.Id, fs.SafeFileHandle.DangerousGetHandle(), MINIDUMP_TYPE.MiniDumpWithFullMemory | MINIDUMP_TYPE.MiniDumpWithProcessThreadData | MINIDUMP_TYPE.MiniDumpWithIndirectlyReferencedMemory, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+					if (!MiniDumpWriteDump(processToDump.Handle, processToDump.Id, fs.SafeFileHandle.DangerousGetHandle(), MINIDUMP_TYPE.MiniDumpWithFullMemory | MINIDUMP_TYPE.MiniDumpWithProcessThreadData | MINIDUMP_TYPE.MiniDumpWithIndirectlyReferencedMemory, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero))
+						throw new Win32Exception(Marshal.GetLastWin32Error());
 					logger.Warning(string.Format("Extended Dumpfile written to {0}", dumpBigFileName));
 				}
 			}
 			catch (Exception ex)
 			{
 				logger.Error(string.Format("Error creating dumpfile {1}:\n{0}", ex.Message, dumpBigFileName));
+				if (File.Exists(dumpBigFileName))
+					File.Delete(dumpBigFileName);
 			}
 		}
 	}
