@@ -51,12 +51,12 @@ public class MiniDumpWriter
 		baseStdDirectory = directory;
 	}
 	
-	bool b;
+	bool createBigFile;
 	
 	public bool CreateBigFile
 	{
-		set { b = value; }
-		get { return b; }
+		set { createBigFile = value; }
+		get { return createBigFile; }
 	}
 	
 	[DllImport("dbghelp.dll", SetLastError = true)]
